@@ -1,0 +1,14 @@
+using _fenlaVik.Colors;
+
+namespace _fenlaVik
+{
+	/// <summary>
+	/// Tells whether annotation coordinates have two or three dimensions.
+	/// </summary>
+	public enum AnnotationCoordinateTypes
+	{
+		Empty,
+		TwoD,
+		ThreeD
+	}
+}
