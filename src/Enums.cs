@@ -281,4 +281,28 @@ namespace _fenlaVik
 		Absent = 272519000,
 		PresenceUndetermined = 260245000
 	}
+
+	/// <summary>
+	/// DCM codes of log note types; the numbers are the codes.
+	/// </summary>
+	public enum TypesofLogNotes
+	{
+		PhysicianNote = 121173
+	}
+
+	/// <summary>
+	/// SR content item value types. ByRef marks an item that points at another item by its
+	/// position and has no value type of its own.
+	/// </summary>
+	public enum ValueTypes
+	{
+		CODE,
+		NUM,
+		TEXT,
+		CONTAINER,
+		SCOORD,
+		IMAGE,
+		UIDREF,
+		ByRef
+	}
 }
