@@ -294,22 +294,24 @@ namespace _fenlaVik
             }
 
             CodeSequence EllipseArea = ContentMapping.OtherSRTControlledTerminologyTable[OtherSNOMEDs.Area];
+            // The semi-axes are half the scaled lengths of the major and minor axes.
+            double SemiMajorAxis = CalcPolygonPerimeter(FlatCoords[0..4]) / 2;
+            double SemiMinorAxis = CalcPolygonPerimeter(FlatCoords[4..8]) / 2;
 
             //Content array which belogns to Annotation #X!
             IList<IDictionary<Keyword, object>> AnnotationContent = new List<IDictionary<Keyword, object>>();
             IDictionary<Keyword, object> AnnotationItem = ContentItemMacro<double>.CreateDataset(
                                                 new ContentCodeSequence(EllipseArea, ValueTypes.NUM),
-                                                9892.8,
+                                                Math.PI * SemiMajorAxis * SemiMinorAxis,
                                                 MeasurementUnits.um2,
                                                 RelationshipTypes.CONTAINS,
                                                 ContinuitiesofContent.Undefined,
                                                 AnnotationContent);
             this.m_Annotations.Add(AnnotationItem);
 
-            //Again test code
             IDictionary<Keyword, object> Perimeter = ContentItemMacro<double>.CreateDataset(
                                                 new ContentCodeSequence(ContentMapping.OtherSRTControlledTerminologyTable[OtherSNOMEDs.Perimeter], ValueTypes.NUM),
-                                                397.0,
+                                                CalcEllipsePerimeter(SemiMajorAxis, SemiMinorAxis),
                                                 MeasurementUnits.um,
                                                 RelationshipTypes.HASPROPERTIES);
             AddGraph(AnnotationContent, IsVisible, Guid, FlatCoords, GraphicTypes.ELLIPSE, LineColor, Description, TextColor, Note, Perimeter);
@@ -318,22 +320,25 @@ namespace _fenlaVik
         public void AddCircle(bool IsVisible, string Guid, Int32 CenterX, Int32 CenterY, uint Diameter, Color LineColor, string Description, Color TextColor, string Note = null)
         {
             CodeSequence PointofInterestTitle = ContentMapping.OtherSRTControlledTerminologyTable[OtherSNOMEDs.Area];
+            // Each radius is scaled by its own resolution, so with non-square pixels the circle is
+            // an ellipse in micrometres.
+            double RadiusX = Diameter * this.m_XResolutionInMicrometer / 2;
+            double RadiusY = Diameter * this.m_YResolutionInMicrometer / 2;
 
             //Content array which belogns to Annotation #X!
             IList<IDictionary<Keyword, object>> AnnotationContent = new List<IDictionary<Keyword, object>>();
             IDictionary<Keyword, object> AnnotationItem = ContentItemMacro<double>.CreateDataset(
                                                 new ContentCodeSequence(PointofInterestTitle, ValueTypes.NUM),
-                                                3275.6,
+                                                Math.PI * RadiusX * RadiusY,
                                                 MeasurementUnits.um2,
                                                 RelationshipTypes.CONTAINS,
                                                 ContinuitiesofContent.Undefined,
                                                 AnnotationContent);
             this.m_Annotations.Add(AnnotationItem);
 
-            //Again test code
             IDictionary<Keyword, object> Perimeter = ContentItemMacro<double>.CreateDataset(
                                                 new ContentCodeSequence(ContentMapping.OtherSRTControlledTerminologyTable[OtherSNOMEDs.Perimeter], ValueTypes.NUM),
-                                                203.3,
+                                                CalcEllipsePerimeter(RadiusX, RadiusY),
                                                 MeasurementUnits.um,
                                                 RelationshipTypes.HASPROPERTIES);
 
@@ -547,15 +552,18 @@ namespace _fenlaVik
             IDictionary<Keyword, object> RComponent = ContentItemMacro<String>.CreateDataset(
                                                 new ContentCodeSequence(ContentMapping.OtherDICOMControlledTerminologyTable[OtherDCMs.RGBRComponent], ValueTypes.NUM),
                                                 LineColor.R.ToString(),
-                                                MeasurementUnits.one);
+                                                MeasurementUnits.one,
+                                                RelationshipTypes.CONTAINS);
             IDictionary<Keyword, object> GComponent = ContentItemMacro<String>.CreateDataset(
                                                 new ContentCodeSequence(ContentMapping.OtherDICOMControlledTerminologyTable[OtherDCMs.RGBGComponent], ValueTypes.NUM),
                                                 LineColor.G.ToString(),
-                                                MeasurementUnits.one);
+                                                MeasurementUnits.one,
+                                                RelationshipTypes.CONTAINS);
             IDictionary<Keyword, object> BComponent = ContentItemMacro<String>.CreateDataset(
                                                 new ContentCodeSequence(ContentMapping.OtherDICOMControlledTerminologyTable[OtherDCMs.RGBBComponent], ValueTypes.NUM),
                                                 LineColor.B.ToString(),
-                                                MeasurementUnits.one);
+                                                MeasurementUnits.one,
+                                                RelationshipTypes.CONTAINS);
             this.m_Colours.Add(RComponent);
             this.m_Colours.Add(GComponent);
             this.m_Colours.Add(BComponent);
@@ -661,6 +669,15 @@ namespace _fenlaVik
                 Perimeter += Math.Sqrt((Vertices[0] - Vertices[Vertices.Length - 2]) * (Vertices[0] - Vertices[Vertices.Length - 2]) * (this.m_XResolutionInMicrometer * this.m_XResolutionInMicrometer) + (Vertices[1] - Vertices[Vertices.Length - 1]) * (Vertices[1] - Vertices[Vertices.Length - 1]) * (this.m_YResolutionInMicrometer * this.m_YResolutionInMicrometer));
             }
             return Perimeter;
+        }
+
+        /// <summary>
+        /// Ramanujan's approximation of an ellipse's perimeter from its semi-axes; exact for a
+        /// circle.
+        /// </summary>
+        private static double CalcEllipsePerimeter(double SemiAxisA, double SemiAxisB)
+        {
+            return Math.PI * (3 * (SemiAxisA + SemiAxisB) - Math.Sqrt((3 * SemiAxisA + SemiAxisB) * (SemiAxisA + 3 * SemiAxisB)));
         }
 
         //Shoelace Formula, derived from: https://www2.math.upenn.edu/~kazdan/308F12/Green/LSRT.pdf
