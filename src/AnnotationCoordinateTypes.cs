@@ -1,5 +1,3 @@
-using _fenlaVik.Colors;
-
 namespace _fenlaVik
 {
 	/// <summary>
