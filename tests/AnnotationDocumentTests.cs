@@ -12,7 +12,7 @@ namespace _fenlaVik.Tests
         [Fact]
         public void EveryAnnotationTypeLandsWithItsComputedValues()
         {
-            IDcmDataSet Report = TestReport.Write(TestReport.AllTypes);
+            IDcmDataSet Report = TestReport.Write();
 
             Assert.Equal("1.2.840.10008.5.1.4.1.1.88.33", Report.Get<string>(Keyword.SOPClassUID));
             Assert.Equal("1.2.3", Report.Get<string>(Keyword.StudyInstanceUID));
@@ -25,7 +25,7 @@ namespace _fenlaVik.Tests
         [Fact]
         public void AColourUsedTwiceIsStoredOnceAndReferencedByItsPosition()
         {
-            IDcmDataSet Report = TestReport.Write(TestReport.AllTypes);
+            IDcmDataSet Report = TestReport.Write();
 
             var Palette = TestReport.Content(TestReport.Content(Report)[2]);
             // Two markers, then one R, G, B triplet for each of white, red and green.

@@ -25,9 +25,7 @@ namespace _fenlaVik.Tests
 
         private static void Upload(string StudyUID, string Url, string Password, DicomHttpTarget.NetworkSendingProgressCallbackType Progress = null)
         {
-            var Document = TestReport.Document(StudyUID);
-            Document.CreateAnnotations(TestReport.Export(TestReport.AllTypes));
-            Document.Write(new DicomHttpTarget(Url, c_User, Password, 1, false, false, false, Progress));
+            TestReport.Write(new DicomHttpTarget(Url, c_User, Password, 1, false, false, false, Progress), StudyUID);
         }
 
         [Fact]

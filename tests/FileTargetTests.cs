@@ -17,10 +17,8 @@ namespace _fenlaVik.Tests
         [InlineData(true)]
         public void TheReportIsAPart10FileThatDcmtkReads(bool ExplicitLengthSequences)
         {
-            var Document = TestReport.Document();
-            Document.CreateAnnotations(TestReport.Export(TestReport.AllTypes));
             var Target = new FileTarget(false, false, m_Folder) { ExplicitLengthSequences = ExplicitLengthSequences };
-            Document.Write(Target);
+            TestReport.Write(Target);
 
             string FilePath = Path.Combine(m_Folder, Target.GetSuccessfullySentSOPInstanceUIDs().Single() + ".dcm");
             byte[] Bytes = File.ReadAllBytes(FilePath);
@@ -45,13 +43,11 @@ namespace _fenlaVik.Tests
         [Fact]
         public void TheFileNameFollowsTheSettingsAndAnExistingFileIsKept()
         {
-            var Document = TestReport.Document();
-            Document.CreateAnnotations(TestReport.Export(TestReport.AllTypes));
             var Target = new FileTarget(false, false, m_Folder) { BaseFileName = "report", FileExtension = ".sr", UseInstanceNumber = true, UseInConcatenationNumber = true };
-            Document.Write(Target);
+            TestReport.Write(Target);
 
             Assert.True(File.Exists(Path.Combine(m_Folder, "report_0_-1.sr")));
-            Assert.Throws<IOException>(() => Document.Write(Target));
+            Assert.Throws<IOException>(() => TestReport.Write(Target));
         }
 
         private static (int ExitCode, string Output, string Errors) Run(string Command, string Arguments)

@@ -53,14 +53,22 @@ namespace _fenlaVik.Tests
         }
 
         /// <summary>
-        /// The report data set that AnnotationDocument.Write makes of an export.
+        /// Writes the report of an export with every annotation type to Target, as the program does.
         /// </summary>
-        public static IDcmDataSet Write(string Annotations)
+        public static void Write(ITarget Target, string StudyUID = "1.2.3")
         {
-            var Report = Document();
-            Report.CreateAnnotations(Export(Annotations));
-            var Target = new CapturingTarget();
+            var Report = Document(StudyUID);
+            Report.CreateAnnotations(Export(AllTypes));
             Report.Write(Target);
+        }
+
+        /// <summary>
+        /// The report data set that AnnotationDocument.Write makes of that export.
+        /// </summary>
+        public static IDcmDataSet Write()
+        {
+            var Target = new CapturingTarget();
+            Write(Target);
             return Target.Data;
         }
 
