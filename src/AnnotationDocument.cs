@@ -126,11 +126,12 @@ namespace _fenlaVik
                     }
                 } while(Reader.MoveToNextAttribute());
                 Reader.MoveToElement();
-                Reader.ReadToDescendant("p");
                 // Point is a struct, so AddLast stores a copy and reusing the variable is fine. A
-                // <p> element with a missing x or y keeps the previous point's value for it.
+                // <p> element with a missing x or y keeps the previous point's value for it. An
+                // annotation without <p>, such as a circle given by its attributes, has no vertices.
                 Point PointComponent = new Point();
                 LinkedList<Point> Vertices = new LinkedList<Point>();
+                if(Reader.ReadToDescendant("p"))
                 do
                 {
                     Reader.MoveToFirstAttribute();

@@ -20,6 +20,11 @@ namespace _fenlaVik.Tests
                 TestReport.Measurements(Report));
             // The value and its units sit inside the MeasuredValueSequence, not in the item itself.
             Assert.All(TestReport.Descendants(Report), Item => Assert.Null(Item.Get<string>(Keyword.NumericValue)));
+
+            // A circle given by its attributes alone, with no <p>, keeps the annotations after it.
+            string Circle = "<annotation type=\"circle\" name=\"Core\" guid=\"c1\" x=\"50\" y=\"50\" r=\"50\" r_outer=\"100\"/>";
+            string Ruler = "<annotation type=\"measurement\" name=\"Ruler\" guid=\"m1\"><p x=\"0\" y=\"0\"/><p x=\"3\" y=\"4\"/></annotation>";
+            Assert.Equal(new[] { "Diameter=100", "Diameter=50", "Length=2.5" }, TestReport.Measurements(TestReport.Write(Circle + Ruler)));
         }
 
         [Fact]

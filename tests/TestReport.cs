@@ -53,22 +53,23 @@ namespace _fenlaVik.Tests
         }
 
         /// <summary>
-        /// Writes the report of an export with every annotation type to Target, as the program does.
+        /// Writes the report of an export, by default with every annotation type, to Target, as the
+        /// program does.
         /// </summary>
-        public static void Write(ITarget Target, string StudyUID = "1.2.3")
+        public static void Write(ITarget Target, string StudyUID = "1.2.3", string Annotations = AllTypes)
         {
             var Report = Document(StudyUID);
-            Report.CreateAnnotations(Export(AllTypes));
+            Report.CreateAnnotations(Export(Annotations));
             Report.Write(Target);
         }
 
         /// <summary>
         /// The report data set that AnnotationDocument.Write makes of that export.
         /// </summary>
-        public static IDcmDataSet Write()
+        public static IDcmDataSet Write(string Annotations = AllTypes)
         {
             var Target = new CapturingTarget();
-            Write(Target);
+            Write(Target, Annotations: Annotations);
             return Target.Data;
         }
 
