@@ -148,8 +148,10 @@ namespace _fenlaVik
                 // LastException, not by throwing, so the check below is what surfaces it.
                 UploadFile(Uri + "/studies", tempFilePath, Data.InstanceUID, Username, Password).Wait();
             }
-            catch
+            catch (Exception ex)
             {
+                // A temp file that can't be written fails the study like a refused upload.
+                LastException = ex;
                 CleanUp();
                 CleanStaticMembers();
             }

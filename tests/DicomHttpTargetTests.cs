@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
@@ -11,6 +12,14 @@ using Xunit;
 
 namespace _fenlaVik.Tests
 {
+    /// <summary>
+    /// One test moves the temp folder, so no other test runs beside these.
+    /// </summary>
+    [CollectionDefinition("DicomHttpTarget", DisableParallelization = true)]
+    public class DicomHttpTargetCollection
+    {
+    }
+
     /// <summary>
     /// Runs against the Orthanc that tests/run starts; its DICOMweb root is in DICOMWEB_URL and
     /// its user is the one in tests/orthanc.json. DicomHttpTarget keeps its state in statics, so
@@ -72,6 +81,24 @@ namespace _fenlaVik.Tests
             Listener.Stop();
 
             Assert.Throws<HttpRequestException>(() => Upload(TestReport.NewUID(), new UriBuilder(ms_Url) { Port = ClosedPort }.ToString(), c_Password));
+        }
+
+        [Fact]
+        public void ATempFileThatCannotBeWrittenFailsTheUpload()
+        {
+            // TMPDIR names a file, so no temp folder can be made below it.
+            string NotAFolder = Path.GetTempFileName();
+            string TempPath = Environment.GetEnvironmentVariable("TMPDIR");
+            Environment.SetEnvironmentVariable("TMPDIR", NotAFolder);
+            try
+            {
+                Assert.ThrowsAny<IOException>(() => Upload(TestReport.NewUID(), ms_Url, c_Password));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TMPDIR", TempPath);
+                File.Delete(NotAFolder);
+            }
         }
 
         [Fact]
