@@ -17,9 +17,9 @@ namespace _fenlaVik.Colors
             double bLinear = (double)blue / 255.0;
 
             // convert to a sRGB form
-            double r = (rLinear > 0.04045) ? System.Math.Pow((rLinear + 0.055) / (1 + 0.055), 2.2) : (rLinear / 12.92);
-            double g = (gLinear > 0.04045) ? System.Math.Pow((gLinear + 0.055) / (1 + 0.055), 2.2) : (gLinear / 12.92);
-            double b = (bLinear > 0.04045) ? System.Math.Pow((bLinear + 0.055) / (1 + 0.055), 2.2) : (bLinear / 12.92);
+            double r = (rLinear > 0.04045) ? System.Math.Pow((rLinear + 0.055) / (1 + 0.055), 2.4) : (rLinear / 12.92);
+            double g = (gLinear > 0.04045) ? System.Math.Pow((gLinear + 0.055) / (1 + 0.055), 2.4) : (gLinear / 12.92);
+            double b = (bLinear > 0.04045) ? System.Math.Pow((bLinear + 0.055) / (1 + 0.055), 2.4) : (bLinear / 12.92);
 
             // converts
             return new CIEXYZ((r * 0.4124) + (g * 0.3576) + (b * 0.1805),
