@@ -167,33 +167,39 @@ namespace _fenlaVik.MapHandlers
 			byte[] TargetRgbValues = new byte[TargetValuesLength];
 			Marshal.Copy(TargetPtr1, TargetRgbValues, 0, TargetValuesLength);
 
-			// The first centre-plane frame was already decoded to size the bitmap, so it is drawn
-			// from that image instead of decoding again.
-			if (isfirstRun)
+			try
 			{
-				DrawTile(firstTileImage, TargetBmpData, TargetRgbValues);
-				originTileImagesProcessedCounter++;
-				m_ProcessedTileImageCounter++;
-			}
-
-			while (originTileImagesProcessedCounter < originTileImagesCount)
-			{
-				if (m_ThumbnailOriginMetadata[m_ProcessedTileImageCounter].ZOffsetinSlideCoordinateSystem == m_CenterFocalCoord)
+				// The first centre-plane frame was already decoded to size the bitmap, so it is
+				// drawn from that image instead of decoding again.
+				if (isfirstRun)
 				{
-					DrawTile(originTileBitmaps[originTileImagesProcessedCounter], TargetBmpData, TargetRgbValues);
+					DrawTile(firstTileImage, TargetBmpData, TargetRgbValues);
+					originTileImagesProcessedCounter++;
+					m_ProcessedTileImageCounter++;
 				}
-				originTileImagesProcessedCounter++;
-				m_ProcessedTileImageCounter++;
+
+				while (originTileImagesProcessedCounter < originTileImagesCount)
+				{
+					if (m_ThumbnailOriginMetadata[m_ProcessedTileImageCounter].ZOffsetinSlideCoordinateSystem == m_CenterFocalCoord)
+					{
+						DrawTile(originTileBitmaps[originTileImagesProcessedCounter], TargetBmpData, TargetRgbValues);
+					}
+					originTileImagesProcessedCounter++;
+					m_ProcessedTileImageCounter++;
+				}
 			}
-
-			// Changes are made in a managed copy and written back before unlocking, or they would
-			// be lost.
-			Marshal.Copy(TargetRgbValues, 0, TargetPtr1, TargetValuesLength);
-			Thumbnail.UnlockBits(TargetBmpData);
-
-			lock (m_FrameSync)
+			finally
 			{
-				m_ThumbnailOriginFrames.RemoveRange(0, originTileImagesCount);
+				// Changes are made in a managed copy and written back before unlocking, or they
+				// would be lost. A tile that fails to decode still unlocks the bits and drops the
+				// batch.
+				Marshal.Copy(TargetRgbValues, 0, TargetPtr1, TargetValuesLength);
+				Thumbnail.UnlockBits(TargetBmpData);
+
+				lock (m_FrameSync)
+				{
+					m_ThumbnailOriginFrames.RemoveRange(0, originTileImagesCount);
+				}
 			}
 		}
 
@@ -358,6 +364,9 @@ namespace _fenlaVik.MapHandlers
 				}
 
 				CurrentTileBitmapToGetData.UnlockBits(SourceBmpData);
+				// An indexed tile was drawn into a copy, so the decoded tile itself is released here.
+				if (CurrentTileBitmapToGetData != CurrentTileBitmap)
+					CurrentTileBitmap.Dispose();
 			}
 		}
 
@@ -430,7 +439,7 @@ namespace _fenlaVik.MapHandlers
 			{
 				using (System.Drawing.Graphics graph = System.Drawing.Graphics.FromImage(Thumbnail))
 				{
-					graph.FillRectangle(new SolidBrush(System.Drawing.Color.White), 0, 0,
+					graph.FillRectangle(System.Drawing.Brushes.White, 0, 0,
 						Thumbnail.Width, Thumbnail.Height);
 				}
 			}
