@@ -200,11 +200,11 @@ namespace _fenlaVik
             // An implicitly closed polygon repeats its first vertex at the end, so that last
             // vertex is dropped. For example, 5 vertices with the last equal to the first give 8
             // floats (4 points) instead of 10.
-            int FlatCooordsLength = IsImplicitlyClosed ? (Vertices.Count - 1) << 1 : Vertices.Count << 1;
+            int FlatCoordsLength = IsImplicitlyClosed ? (Vertices.Count - 1) << 1 : Vertices.Count << 1;
             // With no vertices the length would be zero, so at least one slot is always allocated.
             // The single float stays 0.
-            FlatCooordsLength = FlatCooordsLength == 0 ? 1 :  FlatCooordsLength;
-            float[] FlatCoords = new float[FlatCooordsLength]; ;
+            FlatCoordsLength = FlatCoordsLength == 0 ? 1 :  FlatCoordsLength;
+            float[] FlatCoords = new float[FlatCoordsLength]; ;
             int Counter = -1;
             foreach (Point P in Vertices)
             {
@@ -212,7 +212,7 @@ namespace _fenlaVik
                 FlatCoords[++Counter] = P.Y;
                 // Stop once the array is full. For a closed polygon this skips the repeated
                 // closing vertex.
-                if (Counter == FlatCooordsLength - 1)
+                if (Counter == FlatCoordsLength - 1)
                 {
                     break;
                 }
@@ -320,7 +320,7 @@ namespace _fenlaVik
 
         public void AddCircle(bool IsVisible, string Guid, Int32 CenterX, Int32 CenterY, uint Diameter, Color LineColor, string Description, Color TextColor, string Note = null)
         {
-            CodeSequence PointofInterestTitle = ContentMapping.OtherSRTControlledTerminologyTable[OtherSNOMEDs.Area];
+            CodeSequence CircleArea = ContentMapping.OtherSRTControlledTerminologyTable[OtherSNOMEDs.Area];
             // Each radius is scaled by its own resolution, so with non-square pixels the circle is
             // an ellipse in micrometres.
             double RadiusX = Diameter * this.m_XResolutionInMicrometer / 2;
@@ -329,7 +329,7 @@ namespace _fenlaVik
             //Content array which belogns to Annotation #X!
             IList<IDictionary<Keyword, object>> AnnotationContent = new List<IDictionary<Keyword, object>>();
             IDictionary<Keyword, object> AnnotationItem = ContentItemMacro<double>.CreateDataset(
-                                                new ContentCodeSequence(PointofInterestTitle, ValueTypes.NUM),
+                                                new ContentCodeSequence(CircleArea, ValueTypes.NUM),
                                                 Math.PI * RadiusX * RadiusY,
                                                 MeasurementUnits.um2,
                                                 RelationshipTypes.CONTAINS,
@@ -358,12 +358,12 @@ namespace _fenlaVik
             {
                 throw new InvalidOperationException("A Linear Measurement has to be defined by the endpoints of it!");
             }
-            CodeSequence AreaTitle = ContentMapping.OtherSRTControlledTerminologyTable[OtherSNOMEDs.Length];
+            CodeSequence LengthTitle = ContentMapping.OtherSRTControlledTerminologyTable[OtherSNOMEDs.Length];
 
             //Content array which belogns to Annotation #X!
             IList<IDictionary<Keyword, object>> AnnotationContent = new List<IDictionary<Keyword, object>>();
             IDictionary<Keyword, object> AnnotationItem = ContentItemMacro<double>.CreateDataset(
-                                                new ContentCodeSequence(AreaTitle, ValueTypes.NUM),
+                                                new ContentCodeSequence(LengthTitle, ValueTypes.NUM),
                                                 CalcPolygonPerimeter(FlatCoords),
                                                 MeasurementUnits.um,
                                                 RelationshipTypes.CONTAINS,
@@ -621,19 +621,17 @@ namespace _fenlaVik
                                                 RelationshipTypes.CONTAINS);
             this.m_Content.Add(Colours);
 
-            CodeSequence Mark3 = ContentMapping.OtherDICOMControlledTerminologyTable[OtherDCMs.RGBGComponent];
-            CodeSequence Mark2 = Mark3;
+            CodeSequence GComponentCode = ContentMapping.OtherDICOMControlledTerminologyTable[OtherDCMs.RGBGComponent];
             IDictionary<Keyword, object> GMark = ContentItemMacro<CodeSequence>.CreateDataset(
-                new ContentCodeSequence(Mark3, ValueTypes.CODE),
-                Mark2,
+                new ContentCodeSequence(GComponentCode, ValueTypes.CODE),
+                GComponentCode,
                 RelationshipTypes.HASCONCEPTMOD);
             this.m_Colours.Add(GMark);
 
-            CodeSequence Mark4 = ContentMapping.OtherDICOMControlledTerminologyTable[OtherDCMs.RGBBComponent];
-            Mark2 = Mark4;
+            CodeSequence BComponentCode = ContentMapping.OtherDICOMControlledTerminologyTable[OtherDCMs.RGBBComponent];
             IDictionary<Keyword, object> BMark = ContentItemMacro<CodeSequence>.CreateDataset(
-                new ContentCodeSequence(Mark4, ValueTypes.CODE),
-                Mark2,
+                new ContentCodeSequence(BComponentCode, ValueTypes.CODE),
+                BComponentCode,
                 RelationshipTypes.HASCONCEPTMOD);
             this.m_Colours.Add(BMark);
             //Init Annotation sequence
@@ -686,16 +684,16 @@ namespace _fenlaVik
         {
             double Area = 0.0;
             int VerticesCount = Vertices.Length >> 1;
-            int VerticeInPeriferia = VerticesCount - 1;
+            int PreviousVertexId = VerticesCount - 1;
 
-            // VerticeInPeriferia starts at the last vertex, so the first term pairs the last
+            // PreviousVertexId starts at the last vertex, so the first term pairs the last
             // vertex with the first and the polygon wraps around. For example, a 10×10 pixel
             // square at 0.5 µm per pixel gives 25 µm².
             for (int VertexId = 0; VertexId < VerticesCount; ++VertexId)
             {
-                Area += (Vertices[VerticeInPeriferia << 1] + Vertices[VertexId << 1]) * this.m_XResolutionInMicrometer *
-                        ((Vertices[(VerticeInPeriferia << 1) + 1] - Vertices[(VertexId << 1) + 1]) * this.m_YResolutionInMicrometer);
-                VerticeInPeriferia = VertexId;
+                Area += (Vertices[PreviousVertexId << 1] + Vertices[VertexId << 1]) * this.m_XResolutionInMicrometer *
+                        ((Vertices[(PreviousVertexId << 1) + 1] - Vertices[(VertexId << 1) + 1]) * this.m_YResolutionInMicrometer);
+                PreviousVertexId = VertexId;
             }
             // The sum is divided by 2 and the sign is dropped, so clockwise and counter-clockwise
             // vertex orders give the same area.
