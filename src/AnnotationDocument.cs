@@ -204,7 +204,7 @@ namespace _fenlaVik
             // With no vertices the length would be zero, so at least one slot is always allocated.
             // The single float stays 0.
             FlatCoordsLength = FlatCoordsLength == 0 ? 1 :  FlatCoordsLength;
-            float[] FlatCoords = new float[FlatCoordsLength]; ;
+            float[] FlatCoords = new float[FlatCoordsLength];
             int Counter = -1;
             foreach (Point P in Vertices)
             {
@@ -258,7 +258,7 @@ namespace _fenlaVik
             //https://groups.google.com/g/dicom-assembly/c/Tld4mhE4tsY/m/Cnnfip3PAwAJ?pli=1
             IDictionary<Keyword, object> Angle = ContentItemMacro<double>.CreateDataset(
                                                 new ContentCodeSequence(ContentMapping.OtherDICOMControlledTerminologyTable[OtherDCMs.Markerplacement], ValueTypes.NUM),
-                                                (double)Direction,
+                                                Direction,
                                                 MeasurementUnits.deg,
                                                 RelationshipTypes.HASPROPERTIES);
             Graphic.Add(Angle);

@@ -117,8 +117,6 @@ namespace _fenlaVik
                     throw LastException;
                 }
 
-                string tempFilePath = "";
-				
 				string tempFolder = Path.Combine(Path.GetTempPath(), "QUADEDORConverterDicomSend");
                 Directory.CreateDirectory(tempFolder);
                 string tempFile = Path.GetRandomFileName() + ".tmp";
@@ -126,7 +124,7 @@ namespace _fenlaVik
                 // Instance and concatenation numbers go into the file name only when a
                 // concatenation number was given; -1 means none.
                 f.UseInstanceNumber = f.UseInConcatenationNumber = InConcatenationNumber != -1;
-                tempFilePath = f.Write(Data, imageIndex, TransferSyntax, ImageFlavorName, InstanceOrderNumber, InstanceUID, InConcatenationNumber, ConcatenationUID);
+                string tempFilePath = f.Write(Data, imageIndex, TransferSyntax, ImageFlavorName, InstanceOrderNumber, InstanceUID, InConcatenationNumber, ConcatenationUID);
                 m_TempFilePaths.Add(tempFilePath);
                 // Adds the temp file length to the progress total before sending, so the
                 // callback's total grows with each image.
@@ -141,7 +139,7 @@ namespace _fenlaVik
                 {
                     CleanUp();
                     CleanStaticMembers();
-                    return (string)null;
+                    return null;
                 }
 
                 // Blocks until the upload finishes. UploadFile reports failure through

@@ -12,9 +12,9 @@ namespace _fenlaVik.Colors
         public static CIEXYZ RGBtoXYZ(int red, int green, int blue)
         {
             // normalize red, green, blue values
-            double rLinear = (double)red / 255.0;
-            double gLinear = (double)green / 255.0;
-            double bLinear = (double)blue / 255.0;
+            double rLinear = red / 255.0;
+            double gLinear = green / 255.0;
+            double bLinear = blue / 255.0;
 
             // convert to a sRGB form
             double r = (rLinear > 0.04045) ? System.Math.Pow((rLinear + 0.055) / (1 + 0.055), 2.4) : (rLinear / 12.92);

@@ -112,7 +112,6 @@ namespace _fenlaVik.MapHandlers
 				{
 					return;
 				}
-				ByteStream currentTileBitmap = m_ThumbnailOriginFrames[0];
 				originTileBitmaps.AddRange(m_ThumbnailOriginFrames);
 			}
 
@@ -131,7 +130,6 @@ namespace _fenlaVik.MapHandlers
 					return;
 				}
 
-				originTileImagesProcessedCounter = 0;
 				// Skips frames outside the centre plane; the global counter advances with them so
 				// metadata stays aligned with frames.
 				while (originTileImagesProcessedCounter < originTileImagesCount)
