@@ -226,8 +226,8 @@ namespace _fenlaVik
                                             foreach (var uid in SuccessfullyUploadedUIDs)
                                                 SuccessfullySentSOPInstanceUIDs.Add(uid);
                                             var RetriveURLs = Connector.Utilities.GetRetriveURLListFromJson(responceJsonData);
-                                            foreach (var url1 in RetriveURLs)
-                                                SuccessfullySentSOPInstanceURLs.Add(url1);
+                                            foreach (var retrieveURL in RetriveURLs)
+                                                SuccessfullySentSOPInstanceURLs.Add(retrieveURL);
                                         }
                                         else
                                         {

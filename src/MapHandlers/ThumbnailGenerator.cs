@@ -158,12 +158,12 @@ namespace _fenlaVik.MapHandlers
 
 			Rectangle Rect = new(0, 0, Thumbnail.Width, Thumbnail.Height);
 			BitmapData TargetBmpData = Thumbnail.LockBits(Rect, ImageLockMode.ReadWrite, Thumbnail.PixelFormat);
-			IntPtr TargetPtr1 = TargetBmpData.Scan0;
+			IntPtr TargetPtr = TargetBmpData.Scan0;
 			// Stride may be negative for bottom-up bitmaps, so its absolute value sizes the
 			// buffer.
 			int TargetValuesLength = Math.Abs(TargetBmpData.Stride) * Thumbnail.Height;
 			byte[] TargetRgbValues = new byte[TargetValuesLength];
-			Marshal.Copy(TargetPtr1, TargetRgbValues, 0, TargetValuesLength);
+			Marshal.Copy(TargetPtr, TargetRgbValues, 0, TargetValuesLength);
 
 			try
 			{
@@ -191,7 +191,7 @@ namespace _fenlaVik.MapHandlers
 				// Changes are made in a managed copy and written back before unlocking, or they
 				// would be lost. A tile that fails to decode still unlocks the bits and drops the
 				// batch.
-				Marshal.Copy(TargetRgbValues, 0, TargetPtr1, TargetValuesLength);
+				Marshal.Copy(TargetRgbValues, 0, TargetPtr, TargetValuesLength);
 				Thumbnail.UnlockBits(TargetBmpData);
 
 				lock (m_FrameSync)
@@ -280,10 +280,10 @@ namespace _fenlaVik.MapHandlers
 				Rectangle Rect = new(0, 0, CurrentTileBitmapToGetData.Width, CurrentTileBitmapToGetData.Height);
 				BitmapData SourceBmpData = CurrentTileBitmapToGetData.LockBits(Rect, ImageLockMode.ReadOnly,
 					CurrentTileBitmapToGetData.PixelFormat);
-				IntPtr SourcePtr1 = SourceBmpData.Scan0;
+				IntPtr SourcePtr = SourceBmpData.Scan0;
 				int SourceValuesLength = Math.Abs(SourceBmpData.Stride) * CurrentTileBitmapToGetData.Height;
 				byte[] SourceRgbValues = new byte[SourceValuesLength];
-				Marshal.Copy(SourcePtr1, SourceRgbValues, 0, SourceValuesLength);
+				Marshal.Copy(SourcePtr, SourceRgbValues, 0, SourceValuesLength);
 
 				// Frame positions are 1-based, while buffer offsets are 0-based.
 				int SourceCol = m_ThumbnailOriginMetadata[m_ProcessedTileImageCounter].TopLeftColOfVolFrame - 1;
